@@ -19,6 +19,7 @@ public partial class AromathequePage : ContentPage
     public AromathequePage(AromaDbService dbService)
     {
         InitializeComponent();
+        AromaList.ItemTemplate = CreateItemTemplate();
         _dbService = dbService;
 
         PickerFamille.ItemsSource = new List<string> { "Fleurie", "Fruité", "Herbacé", "Boisé", "Épicé", "Agrume", "Gourmand", "Résineux", "Terreux" };
@@ -96,7 +97,7 @@ public partial class AromathequePage : ContentPage
 
     private async void OnCommandeClicked(object sender, EventArgs e)
     {
-        await DisplayAlert("Info", "Module Commande à venir", "OK");
+        await Navigation.PushAsync(new CommandePage(_dbService));
     }
 
     private void OnFilterChanged(object sender, EventArgs e)
@@ -117,8 +118,15 @@ public partial class AromathequePage : ContentPage
                 (a.Reference?.ToLowerInvariant().Contains(keyword) ?? false));
         }
 
-        // Only this family checkbox narrows the list.
-        if (ChkFruite.IsChecked) query = query.Where(a => a.Famille == "Fruité");
+        // Each ticked family box narrows the list, ticked boxes combining with OR by family name
+        // contained; "Frais" also matches any family containing "Menth".
+        if (ChkFruite.IsChecked || ChkGourmand.IsChecked || ChkBonbon.IsChecked || ChkComplexe.IsChecked || ChkFrais.IsChecked)
+            query = query.Where(a =>
+                (ChkFruite.IsChecked && (a.Famille ?? "").Contains("Fruité")) ||
+                (ChkGourmand.IsChecked && (a.Famille ?? "").Contains("Gourmand")) ||
+                (ChkBonbon.IsChecked && (a.Famille ?? "").Contains("Bonbon")) ||
+                (ChkComplexe.IsChecked && (a.Famille ?? "").Contains("Complexe")) ||
+                (ChkFrais.IsChecked && ((a.Famille ?? "").Contains("Frais") || (a.Famille ?? "").Contains("Menth"))));
 
         var filtered = query.ToList();
         AromaList.ItemsSource = filtered;

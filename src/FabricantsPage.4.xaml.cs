@@ -9,6 +9,10 @@ namespace CALTAZO
     {
         private sealed partial class ProductRowTemplate
         {
+            private readonly FabricantsPage root;
+
+            internal ProductRowTemplate(FabricantsPage root) => this.root = root;
+
             /// <summary>
             /// Builds a fresh visual tree for one product row on every call. All bindings resolve
             /// against the row's BindingContext, which is the product item.

@@ -27,6 +27,7 @@ namespace CALTAZO
         public FabricantsPage(FabricantService fabService, AromaDbService dbService)
         {
             InitializeComponent();
+            CloudList.ItemTemplate = new DataTemplate(new ProductRowTemplate(this).LoadDataTemplate);
             _fabricantService = fabService;
             _dbService = dbService;
         }

@@ -178,11 +178,10 @@ public partial class MainPage : ContentPage
     private async void OnFabricantsClicked(object sender, EventArgs e)
     {
         // Without a paid licence, accepting the prompt opens the system page where a licence can
-        // be activated. That path still goes through here, not through the administrator check in
-        // OnSystemeClicked.
+        // be activated, through the same administrator check as the Système tile.
         if (LicenseManager.IsPro()) await NavigateSafely(() => new FabricantsPage());
         else if (await DisplayAlert("Accès Restreint", "Réservé PRO. Activer ?", "Activer", "Fermer"))
-            await NavigateSafely(() => new SystemePage());
+            OnSystemeClicked(sender, e);
     }
 
     private async void OnSystemeClicked(object sender, EventArgs e)

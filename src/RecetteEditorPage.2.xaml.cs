@@ -1,5 +1,4 @@
 using CALTAZO.Models;
-using CALTAZO.ViewModels;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace CALTAZO;
@@ -14,19 +13,6 @@ public partial class RecetteEditorPage : ContentPage
     private Label LblTotalPercent;
     private Entry SearchStock;
     private CollectionView ListStock;
-
-    public RecetteEditorPage()
-    {
-        InitializeComponent();
-        BindingContext = new RecetteEditorViewModel();
-    }
-
-    /// <summary>
-    /// Returns null when there is no running Application or the key is absent, so the SetValue
-    /// calls that use it leave those properties unset.
-    /// </summary>
-    private static object? Ressource(string cle) =>
-        Application.Current != null && Application.Current.Resources.TryGetValue(cle, out var valeur) ? valeur : null;
 
     /// <summary>
     /// Builds the page in code; it must run before the BindingContext is assigned in the
@@ -224,7 +210,7 @@ public partial class RecetteEditorPage : ContentPage
         ListComposition = new CollectionView
         {
             SelectionMode = SelectionMode.None,
-            ItemTemplate = new DataTemplate(LoadCompositionTemplate)
+            ItemTemplate = new DataTemplate(CreerLigneTemplate)
         };
         panneauComposition.Add(ListComposition, 0, 1);
 
@@ -297,7 +283,7 @@ public partial class RecetteEditorPage : ContentPage
         ListStock = new CollectionView
         {
             SelectionMode = SelectionMode.Single,
-            ItemTemplate = new DataTemplate(LoadStockTemplate)
+            ItemTemplate = new DataTemplate(new cd(this).LoadDataTemplate)
         };
         panneauStock.Add(ListStock, 0, 2);
 

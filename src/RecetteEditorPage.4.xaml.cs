@@ -7,6 +7,10 @@ public partial class RecetteEditorPage : ContentPage
 {
     private sealed partial class cd
     {
+        private readonly RecetteEditorPage root;
+
+        internal cd(RecetteEditorPage root) => this.root = root;
+
         /// <summary>
         /// Builds one stock card: common name in bold, Latin name in grey italics, and a plus sign
         /// on the right.

@@ -270,8 +270,9 @@ public partial class RecetteEditorPage : ContentPage
         // nothing.
         if (_lignesRecette.Any(x => x.AromeId == aromeSelectionne.Id)) return;
 
-        // New lines start at density 1.0 and zero quantities; the user fills them in afterwards.
-        double densite = 1.0;
+        // New lines start at the aroma's stored density (1.0 when not positive) and zero
+        // quantities; the user fills them in afterwards.
+        double densite = aromeSelectionne.Densite > 0 ? aromeSelectionne.Densite : DEFAULT_DENSITY;
         var l = new LigneRecette
         {
             RecetteId = _currentRecette.Id,

@@ -10,6 +10,10 @@ public partial class SystemePage : ContentPage
 {
     private sealed partial class cl
     {
+        private readonly SystemePage root;
+
+        internal cl(SystemePage root) => this.root = root;
+
         internal object LoadDataTemplate()
         {
             var card = new Border

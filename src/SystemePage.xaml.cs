@@ -12,6 +12,7 @@ public partial class SystemePage : ContentPage
     public SystemePage(AromaDbService dbService)
     {
         InitializeComponent();
+        UsersList.ItemTemplate = new DataTemplate(new cl(this).LoadDataTemplate);
         _dbService = dbService;
     }
 

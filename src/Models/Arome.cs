@@ -34,4 +34,8 @@ public class Arome
 
     [Ignore]
     public string PrixStr => Prix > 0 ? $"{Prix:0.00} €/kg" : "-";
+
+    /// <summary>Background of the Aromathèque row outside hover.</summary>
+    [Ignore]
+    public Color RowColor => Colors.White;
 }

@@ -161,10 +161,10 @@ public partial class AromathequePage : ContentPage
         if (matched != null) PickerFab.SelectedItem = matched;
         else PickerFab.SelectedIndex = -1;
 
-        // Invariant culture with "0.##" writes a dot separator and at most two decimals, e.g.
-        // 1.256 shows as "1.26", which ParseDouble reads back.
-        EditStock.Text = _selectedArome.StockKg.ToString("0.##", CultureInfo.InvariantCulture);
-        EditSeuil.Text = _selectedArome.SeuilAlerteKg.ToString("0.##", CultureInfo.InvariantCulture);
+        // Invariant culture with "0.###" writes a dot separator and the three decimals (grams) that
+        // the list shows, e.g. 1.256 as "1.256", which ParseDouble reads back.
+        EditStock.Text = _selectedArome.StockKg.ToString("0.###", CultureInfo.InvariantCulture);
+        EditSeuil.Text = _selectedArome.SeuilAlerteKg.ToString("0.###", CultureInfo.InvariantCulture);
         // A stored density of zero or less is shown as 1.0 so the form never offers a non-positive
         // value.
         EditDensite.Text = (_selectedArome.Densite > 0 ? _selectedArome.Densite : 1.0).ToString("0.###", CultureInfo.InvariantCulture);

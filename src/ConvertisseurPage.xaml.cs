@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Maui.Controls;
 
 namespace CALTAZO;
@@ -46,11 +47,11 @@ public partial class ConvertisseurPage : ContentPage
     {
         _isCalculating = true;
 
-        // Dots become commas so "1.5" parses under a comma-decimal culture; unparsable or empty
-        // input clears the other field.
-        if (double.TryParse(EntryGouttes.Text?.Replace(".", ","), out double gouttes))
+        // Commas become dots so both decimal separators parse with the invariant culture;
+        // unparsable or empty input clears the other field.
+        if (double.TryParse(EntryGouttes.Text?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double gouttes))
         {
-            if (double.TryParse(EntryEtalon.Text?.Replace(".", ","), out double etalon) && etalon > 0)
+            if (double.TryParse(EntryEtalon.Text?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double etalon) && etalon > 0)
             {
                 // Example: 45 drops at 30 per ml gives 1.5 ml.
                 double ml = gouttes / etalon;
@@ -67,9 +68,9 @@ public partial class ConvertisseurPage : ContentPage
     {
         _isCalculating = true;
 
-        if (double.TryParse(EntryMl.Text?.Replace(".", ","), out double ml))
+        if (double.TryParse(EntryMl.Text?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double ml))
         {
-            if (double.TryParse(EntryEtalon.Text?.Replace(".", ","), out double etalon) && etalon > 0)
+            if (double.TryParse(EntryEtalon.Text?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double etalon) && etalon > 0)
             {
                 double gouttes = ml * etalon;
                 // Drops are rounded to whole numbers, e.g. 0.25 ml × 30 = 7.5 → 8.

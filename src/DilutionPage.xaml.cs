@@ -36,6 +36,7 @@ public partial class DilutionPage : ContentPage
         {
             ResBase.Text = "Erreur";
             ResNeutre.Text = "Conc > Base";
+            LblTotal.Text = "";
             return;
         }
 

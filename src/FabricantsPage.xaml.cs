@@ -47,6 +47,7 @@ namespace CALTAZO
             }
             catch (Exception ex)
             {
+                ShowList();
                 await ShowToastAsync("Erreur chargement : " + ex.Message, true);
             }
         }

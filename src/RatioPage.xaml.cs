@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Microsoft.Maui.Controls;
 
 namespace CALTAZO
@@ -46,11 +47,11 @@ namespace CALTAZO
         // --- LE CŒUR DU SYSTÈME : CALCUL ---
         void Calculer()
         {
-            // Dots become commas so that "1.5" parses under a comma-decimal culture. A failed
-            // parse leaves 0.
-            double.TryParse(EntryTotal.Text?.Replace(".", ","), out double volumeTotal);
-            double.TryParse(EntryArome.Text?.Replace(".", ","), out double valeurArome);
-            double.TryParse(EntryPG.Text?.Replace(".", ","), out double tauxPG);
+            // Commas become dots so both decimal separators parse with the invariant culture. A
+            // failed parse leaves 0.
+            double.TryParse(EntryTotal.Text?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double volumeTotal);
+            double.TryParse(EntryArome.Text?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double valeurArome);
+            double.TryParse(EntryPG.Text?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double tauxPG);
 
             // An empty, zero or negative bottle volume clears the results instead of showing
             // negative amounts.
@@ -67,7 +68,8 @@ namespace CALTAZO
             else if (unite == "g") volArome = valeurArome / DensiteArome; // On convertit g en ml
 
             // 2. CALCUL DU RELIQUAT (PG vs VG)
-            double volPGTotal = volumeTotal * (tauxPG / 100.0);
+            // PG above 100 is capped here too, so the VG volume never drops below zero.
+            double volPGTotal = volumeTotal * (Math.Min(tauxPG, 100) / 100.0);
             // VG makes up the rest of the bottle, so the PG and VG volumes always sum to
             // volumeTotal before any flavour is taken out.
             double volVGTotal = volumeTotal - volPGTotal;

@@ -73,7 +73,7 @@ namespace CALTAZO
                 ToastBar.IsVisible = true;
 
                 // The old table is emptied before the download starts. If the download then fails,
-                // the table stays empty until the next successful update.
+                // the catch puts the previous catalogue back from the cache.
                 await supabaseService.DeleteByTableAsync("COSING");
 
                 // This shows a 0 / 0 placeholder until the first progress report replaces it.
@@ -94,9 +94,12 @@ namespace CALTAZO
             catch (Exception ex)
             {
                 await DisplayAlert("Erreur", ex.Message, "OK");
-                // On failure only the loader is hidden. The list stays hidden, because RefreshData
-                // was never reached.
+                // On failure the loader is hidden, the table gets the previous catalogue back from
+                // the cache, and RefreshData shows the list again.
                 Loader.IsVisible = false;
+                await supabaseService.DeleteByTableAsync("COSING");
+                await supabaseService.Insert.CosingAsync(_cache.ToArray());
+                await RefreshData();
             }
             finally
             {
@@ -146,7 +149,7 @@ namespace CALTAZO
             }
         }
 
-        private void OnImportClicked(object sender, EventArgs e)
+        private async void OnImportClicked(object sender, EventArgs e)
         {
             if (BindingContext is CosingItem selectedItem)
             {
@@ -158,10 +161,10 @@ namespace CALTAZO
                     return;
                 }
 
-                supabaseService.Db.AddOrUpdateCosingAsync(selectedItem);
-                RefreshData(); 
+                await supabaseService.Db.AddOrUpdateCosingAsync(selectedItem);
+                await RefreshData(); 
                 PopupDetail.IsVisible = false;
-                ShowSuccessToast($"✓ '{selectedItem.Name}' ajouté au stock.");
+                await ShowSuccessToast($"✓ '{selectedItem.Name}' ajouté au stock.");
             }
         }
 

@@ -292,13 +292,15 @@ public partial class FabricantsPage : ContentPage
         try
         {
             // A positive row count means the delete took effect. Only then is the row removed from
-            // both the shown list and the snapshot.
+            // the shown list, the snapshot and the selection.
             int result = await _dbService!.DeleteWriterAsync(item.Writer);
 
             if (result > 0)
             {
                 LabFabricants.Remove(item);
                 _allLabFabricants.Remove(item);
+                SelectedWriters.Remove(item.Writer);
+                LblSelectedCount.Text = $"{SelectedWriters.Count} selected";
                 LblTitle.Text = $"Writers ({LabFabricants.Count})";
                 LblCount.Text = $"{LabFabricants.Count} writers";
                 await DisplayAlert("✓ Success", "Writer deleted successfully", "OK");
@@ -343,19 +345,19 @@ public partial class FabricantsPage : ContentPage
 
             foreach (var writer in writersToDelete)
             {
-                // The row is taken off the screen before the database call, whatever that call
-                // returns. deletedCount counts only database deletes that affected rows. For
-                // example, with 3 selected and one returning 0, the message reads "2 writer(s)
-                // deleted" while all 3 rows are gone.
-                var item = LabFabricants.FirstOrDefault(x => x.Writer == writer);
+                // The row is looked up in the snapshot, so one hidden by the search goes too, and it
+                // is taken off the screen and the snapshot only when its database delete affected
+                // rows. deletedCount counts the same deletes. For example, with 3 selected and one
+                // returning 0, the message reads "2 writer(s) deleted" and that one row stays.
+                int result = await _dbService!.DeleteWriterAsync(writer);
+                var item = _allLabFabricants.FirstOrDefault(x => x.Writer == writer);
 
-                if (item != null)
+                if (item != null && result > 0)
                 {
                     LabFabricants.Remove(item);
                     _allLabFabricants.Remove(item);
                 }
 
-                int result = await _dbService!.DeleteWriterAsync(writer);
                 if (result > 0)
                     deletedCount++;
             }

@@ -58,7 +58,7 @@ public class FabricantsTests
         await app.Until(() => page.FindByName<Border>("ToastBar").IsVisible && page.FindByName<Label>("ToastText").Text.StartsWith(text));
 
     [Fact]
-    public async Task Opening_LoadsTheCatalogue_MarksHeldProducts_TicksEverySupplier_ShowsTheUpdateBanner()
+    public async Task Opening_LoadsTheCatalogue_MarksHeldProducts_TicksEverySupplier_ShowsTheUpdateBanner_OrTheErrorAndAnEmptyListOffline()
     {
         using var server = new FolderServer(_folder, _port);
         var (app, page) = await Open();
@@ -71,6 +71,16 @@ public class FabricantsTests
         Assert.Equal([("BioAroma", true), ("Distillerie du Sud", true), ("PhytoScience", true)], await app.Ui(() =>
             app.Rows("ListFabricants").Select(r => (app.Texts(r).Single(), app.Find<CheckBox>(_ => true, r).IsChecked)).ToList()));
         Assert.True(await app.Ui(() => page.FindByName<Border>("BannerUpdate").IsVisible));
+
+        server.Dispose();
+        var offline = await app.Ui(() =>
+        {
+            var offline = new FabricantsPage();
+            _ = app.Page.Navigation.PushAsync(offline);
+            return offline;
+        });
+        await Toast(app, offline, "Erreur chargement : ");
+        await app.Until(() => Cloud(offline).IsVisible && !offline.FindByName<ActivityIndicator>("Loader").IsVisible);
     }
 
     [Fact]

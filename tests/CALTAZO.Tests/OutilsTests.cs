@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace CALTAZO.Tests;
 
 public class OutilsTests
@@ -15,6 +17,14 @@ public class OutilsTests
     }
 
     private static string Text(Page page, string name) => page.FindByName<Label>(name).Text;
+
+    /// <summary>Runs the steps on a device whose culture writes decimals with a dot.</summary>
+    private static async Task OnADotDecimalDevice(AppSession app, Func<Task> steps)
+    {
+        await app.Ui(() => CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US"));
+        try { await steps(); }
+        finally { await app.Ui(() => CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("fr-FR")); }
+    }
 
     [Fact]
     public async Task Ratio_GivesPgAndVgToAdd_InMlOrGrams_WarnsOnTooMuchFlavour_Resets()
@@ -50,6 +60,16 @@ public class OutilsTests
         Assert.Equal(("", "50", "0", "", "Total : 0"), await app.Ui(() =>
             (Named("EntryTotal").Text, Named("EntryPG").Text, Text(page, "ResPG"), Text(page, "LblWarning"), Text(page, "LblResume"))));
 
+        await OnADotDecimalDevice(app, async () =>
+        {
+            await app.Ui(() =>
+            {
+                HeadlessPlatform.Type(Named("EntryTotal"), "100");
+                HeadlessPlatform.Type(Named("EntryArome"), "7.5");
+            });
+            Assert.Equal(("44.2 g", "63.0 g"), await app.Ui(Result));
+        });
+
         await BackToOutils(app, () => HeadlessPlatform.Click(app.Button("← Retour")));
         await app.Ui(() => HeadlessPlatform.Tap(app.Tappable("Retour")));
         await app.Until(() => app.Page is MainPage);
@@ -77,6 +97,12 @@ public class OutilsTests
             HeadlessPlatform.Click(app.Button("Réinitialiser"));
         });
         Assert.Equal(("", ""), await app.Ui(() => (Named("EntryGouttes").Text, Named("EntryMl").Text)));
+
+        await OnADotDecimalDevice(app, async () =>
+        {
+            await app.Ui(() => HeadlessPlatform.Type(Named("EntryMl"), "0.25"));
+            Assert.Equal("8", await app.Ui(() => Named("EntryGouttes").Text));
+        });
         await BackToOutils(app, () => HeadlessPlatform.Click(app.Button("← Retour")));
     }
 

@@ -17,18 +17,22 @@ public class RecetteEditorTests
     private static async Task<RecetteEditorPage> OpenEditor(AppSession app)
     {
         // The page has loaded its lines once it has emptied its list and filled it from storage.
+        // The list is watched from the push on: the page may load them before it is shown.
         var loaded = new TaskCompletionSource();
-        app.Platform.PageShown += page =>
-        {
-            if (page is RecetteEditorPage)
-                ((INotifyCollectionChanged)Composition(app).ItemsSource).CollectionChanged += (_, e) =>
-                {
-                    if (e.Action == NotifyCollectionChangedAction.Reset) loaded.TrySetResult();
-                };
-        };
         var formulateur = await app.Open<FormulateurPage>("Formulateur");
         await app.Until(() => formulateur.FindByName<CollectionView>("RecettesList").ItemsSource?.Cast<object>().Any() == true);
-        await app.Ui(() => HeadlessPlatform.Tap(app.Rows("RecettesList")[0]));
+        await app.Ui(() =>
+        {
+            ((NavigationPage)app.Platform.Window.Page!).ChildAdded += (_, added) =>
+            {
+                if (added.Element is RecetteEditorPage page)
+                    ((INotifyCollectionChanged)app.Find<CollectionView>(_ => true, page).ItemsSource).CollectionChanged += (_, e) =>
+                    {
+                        if (e.Action == NotifyCollectionChangedAction.Reset) loaded.TrySetResult();
+                    };
+            };
+            HeadlessPlatform.Tap(app.Rows("RecettesList")[0]);
+        });
         await loaded.Task.WaitAsync(TimeSpan.FromSeconds(15));
         return await app.Ui(() => (RecetteEditorPage)app.Page);
     }
